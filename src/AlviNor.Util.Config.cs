@@ -221,10 +221,9 @@ namespace AlviNor.Util.Config
             {
                 var fileMap = new ExeConfigurationFileMap();
                 fileMap.ExeConfigFilename = configInfo.FullName;
-                ExeConfigurationFileMap configFile = fileMap;
                 // Each file is opened as a standalone exe configuration; only its appSettings
                 // section is merged, and connection strings in it are ignored.
-                Configuration config = System.Configuration.ConfigurationManager.OpenMappedExeConfiguration(configFile, ConfigurationUserLevel.None);
+                Configuration config = System.Configuration.ConfigurationManager.OpenMappedExeConfiguration(fileMap, ConfigurationUserLevel.None);
                 var configSection = (AppSettingsSection)config.GetSection(@"appSettings");
                 foreach (KeyValueConfigurationElement element in configSection.Settings)
                 {
@@ -250,12 +249,10 @@ namespace AlviNor.Util.Config
             // Environment variables are named "{project}.{key}", so several projects can keep
             // separate volume and path values in one process.
             var EnvKeyVolume = projConfig.Name + "." + ConfigKeys.TeamProjectVolume;
-            var EnvValueVolume = projConfig.Volume;
             var EnvKeyPath = projConfig.Name + "." + ConfigKeys.TeamProjectPath;
-            var EnvValuePath = projConfig.Path;
             ConfigurationManager.AppSettings.Set(ConfigKeys.TeamProjectName, projConfig.Name);
-            System.Environment.SetEnvironmentVariable(EnvKeyVolume, EnvValueVolume);
-            System.Environment.SetEnvironmentVariable(EnvKeyPath, EnvValuePath);
+            System.Environment.SetEnvironmentVariable(EnvKeyVolume, projConfig.Volume);
+            System.Environment.SetEnvironmentVariable(EnvKeyPath, projConfig.Path);
         }
 
         /// <summary>
@@ -279,8 +276,7 @@ namespace AlviNor.Util.Config
         /// <returns>ex. PowerShell.EXE</returns>
         public static string GetCurrentProcessName()
         {
-            var procName = Process.GetCurrentProcess().ProcessName;
-            return procName;
+            return Process.GetCurrentProcess().ProcessName;
         }
 
         /// <summary>
@@ -304,8 +300,7 @@ namespace AlviNor.Util.Config
         {
             // The key is resolved through app settings first; the setting's value is the name of
             // the environment variable. An unresolved key yields an empty name.
-            var VarValue = System.Environment.GetEnvironmentVariable(GetAppSetting(key));
-            return VarValue;
+            return System.Environment.GetEnvironmentVariable(GetAppSetting(key));
         }
 
 
@@ -326,8 +321,7 @@ namespace AlviNor.Util.Config
         /// <exception cref="ProjectConfigException">Throws if config item not found</exception>
         public static string GetTeamProjectName()
         {
-            var TeamProjectName = ConfigKeys.TeamProjectName;
-            string returnValue = ConfigurationManager.AppSettings.Get(TeamProjectName);
+            string returnValue = ConfigurationManager.AppSettings.Get(ConfigKeys.TeamProjectName);
             if (string.IsNullOrEmpty(returnValue))
                 throw new ProjectConfigException(string.Format(@"{0}: {1} - ",
                                                                ConfigKeys.TeamProjectName,
@@ -484,11 +478,9 @@ namespace AlviNor.Util.Config
         /// <returns>Returns the "CurrentEnvironment" setting, or null if not set</returns>
         public static string GetCurrentEnvironment()
         {
-            var key = ConfigKeys.CurrentEnvironment;
             // Null when unset; callers then build keys ending in "-" that fall through to the
             // plain key.
-            var returnValue = ConfigurationManager.AppSettings.Get(key);
-            return returnValue;
+            return ConfigurationManager.AppSettings.Get(ConfigKeys.CurrentEnvironment);
         }
 
         /// <summary>
