@@ -116,7 +116,7 @@ namespace AlviNor.Util.Config
         }
 
         /// <summary>
-        /// Config FileNameKey Value bootstrap Read routine: app.config file แอป.คอนฟิก ไฟล์
+        /// Config FileNameKey Value bootstrap Read routine: app.config file
         /// </summary>
         /// <param name="ConfigFileNameKeyQualifier"></param>
         /// <example></example>
@@ -130,8 +130,8 @@ namespace AlviNor.Util.Config
             {
                 // AllKeys is captured before files are merged in, so keys added by one file are
                 // not scanned as further file references in the same pass.
-                var AppSettings = ConfigurationManager.AppSettings.AllKeys;
-                foreach (var key in AppSettings)
+                var appSettingKeys = ConfigurationManager.AppSettings.AllKeys;
+                foreach (var key in appSettingKeys)
                 {
                     if (key.StartsWith(ConfigFileNameKeyQualifier, StringComparison.OrdinalIgnoreCase))
                     {
